@@ -47,3 +47,13 @@ public record Server(
 public record Catalog(
     int Schema, string Product, DateTimeOffset ExpiresAt,
     string Latest, Dictionary<string,string> Releases, Server[] Servers);
+/// <summary>
+/// A signed document: base64 of the JSON payload and base64 of its ECDSA P-256 / SHA-256 signature.
+/// </summary>
+public record Envelope(string Payload, string Signature);
+public record TransferProgress(long Downloaded, long Total, double BytesPerSecond, string Phase);
+public record LauncherRelease(string Version, string Notes, ReleaseFile File);
+/// <summary>
+/// The contents of current.json: the active release and the hash of its signed manifest.
+/// </summary>
+public record InstallState(string ReleaseId, string ManifestHash);

@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         if (joinFromLink && pendingServer != null) return;
         if (joinFromLink && (catalog == null || catalog.ExpiresAt < System.DateTimeOffset.UtcNow))
             throw new System.IO.IOException("Каталог серверов устарел. Повторите подключение с сайта.");
-        await install.Launch(verified, Servers.SelectedItem as Server, ct, allowOffline: false, joinFromLink: joinFromLink);
+        await install.Launch(verified, Servers.SelectedItem as Server, ct, smoke: false, joinFromLink: joinFromLink);
         Status.Text = joinFromLink ? "Игра запущена. Подключение к серверу с сайта…" : "Игра запущена. Настройки, язык и подключение к серверу доступны в главном меню.";
     }
     private async void RefreshClick(object sender, RoutedEventArgs e) => await Run(Refresh);
