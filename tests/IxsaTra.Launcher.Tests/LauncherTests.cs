@@ -49,6 +49,8 @@ public sealed class LauncherTests : IAsyncLifetime
         var payload = Convert.FromBase64String(envelope.Payload); payload[10] ^= 1;
         Assert.Throws<InvalidDataException>(() => trust.Verify<Catalog>(Json.Bytes(envelope with { Payload = Convert.ToBase64String(payload) })));
         Assert.Throws<InvalidDataException>(() => trust.Validate(catalog with { Latest = "missing" }));
+        File.WriteAllBytes(Path.Combine(work, "publish/windows-1.0.0/big.bin"), new byte[(4 << 20) + 1]);
+        await Assert.ThrowsAsync<InvalidDataException>(() => downloads.Document(origin + "/files/windows-1.0.0/big.bin", default));
     }
 
     [Fact]
