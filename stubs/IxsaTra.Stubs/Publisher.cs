@@ -27,7 +27,7 @@ public static class Publisher
         var app = builder.Build();
         app.MapGet("/catalog/{platform}.json", (string platform, HttpRequest request) => Signed(Catalog(Read(root), Origin(request), platform)));
         app.MapGet("/releases/{id}.json", (string id, HttpRequest request) =>
-            Read(root).Releases.FirstOrDefault(r => r.ReleaseId == id) is { } entry ? Signed(Release(root, entry, Origin(request))) : Results.NotFound());
+            Read(root) is var description && description.Releases.FirstOrDefault(r => r.ReleaseId == id) is { } entry ? Signed(Release(root, description.Product, entry, Origin(request))) : Results.NotFound());
         app.MapGet("/launcher/", () => Results.Redirect("/launcher/" + LauncherUpdates.FileName));
         app.MapGet("/launcher/" + LauncherUpdates.ManifestName, (HttpRequest request) =>
             Read(root).Launcher is { } launcher ? Signed(new LauncherRelease(launcher.Version, launcher.Notes, Entry(Path.Combine(root, launcher.Folder), LauncherUpdates.FileName, Origin(request) + "/launcher/"))) : Results.NotFound());
@@ -51,12 +51,12 @@ public static class Publisher
             description.Servers.Select(s => new Server(s.Id, s.Name, s.Host, s.Port, s.Protocol, s.ReleaseId, s.Status, DateTimeOffset.UtcNow)).ToArray());
     }
 
-    private static Release Release(string root, ReleaseEntry entry, string origin)
+    private static Release Release(string root, string product, ReleaseEntry entry, string origin)
     {
         var folder = Path.Combine(root, entry.Folder);
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
             .Select(file => Entry(folder, Path.GetRelativePath(folder, file).Replace('\\', '/'), $"{origin}/files/{entry.ReleaseId}/")).ToArray();
-        return new Release(1, Read(root).Product, entry.Platform, entry.ReleaseId, entry.Version, entry.Channel, entry.ProtocolMin, entry.ProtocolMax,
+        return new Release(1, product, entry.Platform, entry.ReleaseId, entry.Version, entry.Channel, entry.ProtocolMin, entry.ProtocolMax,
             entry.MinLauncher, entry.EntryPoint, entry.Notes, files) { Android = entry.Android };
     }
 
