@@ -66,7 +66,7 @@ public partial class MainWindow : Window
     private readonly LauncherTray tray;
     /// <summary>
     /// Set when exit is requested during a task, or after the launcher file has been replaced.
-    /// Run's finally block then calls ExitLauncher.
+    /// Run's finally block, or AdminServerUpdateClick once the dialog closes, then calls ExitLauncher.
     /// </summary>
     private bool exitWhenIdle;
     private readonly bool test;
@@ -174,12 +174,12 @@ public partial class MainWindow : Window
     private async void AdminRefreshClick(object sender, RoutedEventArgs e) { if (adminUnlocked) await Run(Refresh); }
     /// <summary>
     /// Sets busy by hand for the modal dialog, so links that arrive meanwhile are only queued. They
-    /// are handled afterwards by the Run call below.
+    /// are handled afterwards by the Run call below, unless exit was requested meanwhile.
     /// </summary>
     private async void AdminServerUpdateClick(object sender, RoutedEventArgs e)
     { if (!adminUnlocked || busy) return; busy = true; try { new ServerUpdateWindow(settingsRoot) { Owner = this }.ShowDialog(); }
         catch (Exception ex) { Status.Text = "Ошибка: " + ex.Message; Log(ex); } finally { busy = false; }
-        if (pendingServer != null) await Run(Refresh); }
+        if (exitWhenIdle) ExitLauncher(); else if (pendingServer != null) await Run(Refresh); }
     /// <summary>
     /// installedAvailable is the installed copy of the available release, or the current install
     /// when no catalog is loaded. Example: the available release is missing locally but another
