@@ -33,8 +33,8 @@ public sealed class Installation
     /// May stay null, since every call site uses ?.Invoke; it receives the stage names prepared,
     /// old-moved, directory-moved and activated.
     /// </summary>
-    public Action<string> Checkpoint { get; set; }
-    private string P(string relative) => Paths.Under(Root, relative);
+    public Action<string>? Checkpoint { get; set; }
+    private string InRoot(string relative) => Paths.Under(Root, relative);
     /// <summary>
     /// A folder without the marker is adopted only when empty; on every call the marker must hold
     /// exactly the expected text, so a foreign non-empty folder or a changed marker throws
@@ -43,7 +43,7 @@ public sealed class Installation
     public void Initialize()
     {
         Paths.NoLinks(Root); Directory.CreateDirectory(Root);
-        var marker = P(".ixsatra-managed");
+        var marker = InRoot(".ixsatra-managed");
         if (!File.Exists(marker))
         {
             if (Directory.EnumerateFileSystemEntries(Root).Any()) throw new IOException("Выберите пустую папку установки.");
@@ -59,7 +59,7 @@ public sealed class Installation
     private FileStream Lock()
     {
         Initialize();
-        return new FileStream(P("operation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        return new FileStream(InRoot("operation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
     }
     /// <summary>
     /// Returns null without a pointer; otherwise the pointed manifest must hash to the stored
@@ -68,11 +68,11 @@ public sealed class Installation
     /// </summary>
     public Release? Current()
     {
-        var pointer = P("current.json");
+        var pointer = InRoot("current.json");
         if (!File.Exists(pointer)) return null;
         var state = Json.Read<InstallState>(File.ReadAllBytes(pointer));
         if (!Trust.Id(state.ReleaseId)) throw new InvalidDataException("Повреждён указатель установки");
-        var manifestBytes = File.ReadAllBytes(P("releases/" + state.ReleaseId + "/manifest.json"));
+        var manifestBytes = File.ReadAllBytes(InRoot("releases/" + state.ReleaseId + "/manifest.json"));
         if (Hash(manifestBytes) != state.ManifestHash) throw new InvalidDataException("Повреждён manifest установки");
         var r = trust.Verify<Release>(manifestBytes);
         trust.Validate(r, "windows-x64");
@@ -86,21 +86,21 @@ public sealed class Installation
     public Release? Installed(string id)
     {
         if (!Trust.Id(id)) throw new InvalidDataException("Release ID");
-        var manifest = P("releases/" + id + "/manifest.json");
+        var manifest = InRoot("releases/" + id + "/manifest.json");
         if (!File.Exists(manifest)) return null;
         var release = trust.Verify<Release>(File.ReadAllBytes(manifest));
         trust.Validate(release, "windows-x64");
         if (release.ReleaseId != id) throw new InvalidDataException("Release ID");
         return release;
     }
-    public string Files(Release r) => P("releases/" + r.ReleaseId + "/files");
+    public string Files(Release r) => InRoot("releases/" + r.ReleaseId + "/files");
     /// <summary>
     /// For each installed release it looks for processes named like the entry point whose main
     /// module path equals that release's entry point, ignoring case.
     /// </summary>
     public bool GameRunning()
     {
-        var releases = P("releases");
+        var releases = InRoot("releases");
         if (!Directory.Exists(releases)) return false;
         foreach (var directory in Directory.EnumerateDirectories(releases))
         {
@@ -144,7 +144,7 @@ public sealed class Installation
         if (GameRunning()) throw new IOException("Игра запущена. Закройте её перед установкой или обновлением.");
         CompleteTransaction();
         var current = Current();
-        var finalDirectory = P("releases/" + r.ReleaseId);
+        var finalDirectory = InRoot("releases/" + r.ReleaseId);
         // An existing directory for this ID must hold the same payload; if its files still pass,
         // only current.json is rewritten, otherwise it is rebuilt through staging.
         if (Directory.Exists(finalDirectory))
@@ -155,7 +155,7 @@ public sealed class Installation
         }
         // The name carries the first 16 hex characters of the payload hash, so a retry of the same
         // manifest resumes the same directory and keeps files already staged.
-        var stage = P("staging/" + r.ReleaseId + "-" + PayloadHash(signed)[..16]);
+        var stage = InRoot("staging/" + r.ReleaseId + "-" + PayloadHash(signed)[..16]);
         Directory.CreateDirectory(stage);
         var stagedFiles = Paths.Under(stage, "files");
         Directory.CreateDirectory(stagedFiles);
@@ -204,7 +204,7 @@ public sealed class Installation
         Checkpoint?.Invoke("prepared");
         // Writing transaction.json is the commit point: from here CompleteTransaction, now or in a
         // later Recover, finishes the switch; before it, an interruption leaves only staging.
-        Paths.Atomic(P("transaction.json"), Json.Bytes(new Transaction(r.ReleaseId, Path.GetFileName(stage), Hash(signed))));
+        Paths.Atomic(InRoot("transaction.json"), Json.Bytes(new Transaction(r.ReleaseId, Path.GetFileName(stage), Hash(signed))));
         CompleteTransaction();
     }
     /// <summary>
@@ -216,8 +216,8 @@ public sealed class Installation
     {
         using var operation = Lock();
         if (!GameRunning()) CompleteTransaction();
-        var stagingRoot = P("staging");
-        if (Directory.Exists(stagingRoot) && !File.Exists(P("transaction.json"))) foreach (var directory in Directory.EnumerateDirectories(stagingRoot)) if (Directory.GetLastWriteTimeUtc(directory) < DateTime.UtcNow.AddDays(-7)) SafeDelete(directory);
+        var stagingRoot = InRoot("staging");
+        if (Directory.Exists(stagingRoot) && !File.Exists(InRoot("transaction.json"))) foreach (var directory in Directory.EnumerateDirectories(stagingRoot)) if (Directory.GetLastWriteTimeUtc(directory) < DateTime.UtcNow.AddDays(-7)) SafeDelete(directory);
     }
     /// <summary>
     /// Safe to rerun after a crash at any step: while staging exists it is the source, otherwise
@@ -226,13 +226,13 @@ public sealed class Installation
     /// </summary>
     private void CompleteTransaction()
     {
-        var journal = P("transaction.json");
+        var journal = InRoot("transaction.json");
         if (!File.Exists(journal)) return;
         var transaction = Json.Read<Transaction>(File.ReadAllBytes(journal));
         if (!Trust.Id(transaction.Id) || !Trust.Id(transaction.Stage)) throw new InvalidDataException("Повреждён журнал восстановления");
-        var stage = P("staging/" + transaction.Stage);
-        var final = P("releases/" + transaction.Id);
-        var recovery = P("recovery/" + transaction.Id);
+        var stage = InRoot("staging/" + transaction.Stage);
+        var final = InRoot("releases/" + transaction.Id);
+        var recovery = InRoot("recovery/" + transaction.Id);
         var source = Directory.Exists(stage) ? stage : final;
         var bytes = File.ReadAllBytes(Paths.Under(source, "manifest.json"));
         var r = trust.Verify<Release>(bytes); trust.Validate(r, "windows-x64");
@@ -242,7 +242,7 @@ public sealed class Installation
         foreach (var f in r.Files) if (!Downloads.Matches(Paths.Under(source, "files/" + f.Path), f, default).GetAwaiter().GetResult()) throw new InvalidDataException("Повреждена подготовленная сборка");
         if (Directory.Exists(stage))
         {
-            Directory.CreateDirectory(P("releases")); Directory.CreateDirectory(P("recovery"));
+            Directory.CreateDirectory(InRoot("releases")); Directory.CreateDirectory(InRoot("recovery"));
             if (Directory.Exists(final))
             {
                 // A recovery directory from an earlier interrupted switch is removed first,
@@ -261,7 +261,7 @@ public sealed class Installation
         // call.
         File.Delete(journal);
     }
-    private void Activate(Release r, byte[] signed) => Paths.Atomic(P("current.json"), Json.Bytes(new InstallState(r.ReleaseId, Hash(signed))));
+    private void Activate(Release r, byte[] signed) => Paths.Atomic(InRoot("current.json"), Json.Bytes(new InstallState(r.ReleaseId, Hash(signed))));
     /// <summary>
     /// Only paths strictly below Root are deleted: the appended separator rejects Root itself and
     /// siblings such as Root2; every entry of the tree goes through NoLinks before the recursive
