@@ -17,13 +17,11 @@ public sealed class AndroidUpdates(Trust trust, Downloads downloads, string cach
 
     public async Task<Release> Check(string catalogUrl, CancellationToken ct)
     {
-        Trust catalogTrust = trust;
-        Catalog catalog = catalogTrust.Verify<Catalog>(await downloads.Document(catalogUrl, ct));
+        Catalog catalog = trust.Verify<Catalog>(await downloads.Document(catalogUrl, ct));
         trust.Validate(catalog);
-        Trust releaseTrust = trust;
         // The release is fetched from the catalog's entry for its Latest id. It must then name
         // that same id and the stable channel.
-        Release release = releaseTrust.Verify<Release>(await downloads.Document(catalog.Releases[catalog.Latest], ct));
+        Release release = trust.Verify<Release>(await downloads.Document(catalog.Releases[catalog.Latest], ct));
         trust.Validate(release, "android");
         if (release.ReleaseId != catalog.Latest || release.Channel != "stable") throw new InvalidDataException("Релиз не соответствует каталогу");
         // Only servers on this release are checked, and the bounds are inclusive: with ProtocolMin
