@@ -62,15 +62,15 @@ public sealed class Downloads : IDisposable
         trust.Url(f.Url);
         Paths.NoLinks(target);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        var final = target + ".part";
-        var marker = final + ".etag";
-        Paths.NoLinks(final); Paths.NoLinks(marker);
-        var offset = File.Exists(final) ? new FileInfo(final).Length : 0L;
+        var part = target + ".part";
+        var marker = part + ".etag";
+        Paths.NoLinks(part); Paths.NoLinks(marker);
+        var offset = File.Exists(part) ? new FileInfo(part).Length : 0L;
         var saved = File.Exists(marker) ? File.ReadAllText(marker) : "";
         // A .part left complete by an earlier run is published without any request.
-        if (await Matches(final, f, ct))
+        if (await Matches(part, f, ct))
         {
-            File.Move(final, target, true);
+            File.Move(part, target, true);
             if (File.Exists(marker)) File.Delete(marker);
             return;
         }
@@ -101,7 +101,7 @@ public sealed class Downloads : IDisposable
         // bytes belong to. An empty marker forces a restart.
         Paths.Atomic(marker, System.Text.Encoding.UTF8.GetBytes(response.Headers.ETag is {IsWeak:false} t ? t.ToString() : ""));
         await using var source = await response.Content.ReadAsStreamAsync(ct);
-        await using var output = new FileStream(final, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 131072, true);
+        await using var output = new FileStream(part, offset == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 131072, true);
         var buffer = new byte[131072]; var read = 0L; var stopwatch = Stopwatch.StartNew(); int count;
         while ((count = await source.ReadAsync(buffer, ct)) > 0)
         {
@@ -117,12 +117,12 @@ public sealed class Downloads : IDisposable
         // The stream opened with FileShare.None must be closed before Matches reopens the file and
         // before the move.
         await output.DisposeAsync();
-        if (!await Matches(final, f, ct))
+        if (!await Matches(part, f, ct))
         {
-            File.Delete(final); File.Delete(marker);
+            File.Delete(part); File.Delete(marker);
             throw new InvalidDataException("SHA-256 загрузки не совпал. Повторите загрузку.");
         }
-        File.Move(final, target, true);
+        File.Move(part, target, true);
         File.Delete(marker);
     }
     public void Dispose() => client.Dispose();
