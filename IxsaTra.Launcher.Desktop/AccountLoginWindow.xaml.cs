@@ -5,6 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace IxsaTra.Launcher.Desktop;
@@ -19,7 +20,7 @@ public partial class AccountLoginWindow : Window
         Loaded += async (_, _) => await SignIn(admin);
         Closed += (_, _) => { closed = true; cancel.Cancel(); };
     }
-    private async System.Threading.Tasks.Task SignIn(AccountAdmin admin)
+    private async Task SignIn(AccountAdmin admin)
     {
         try
         {

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
@@ -62,7 +63,7 @@ public partial class MainWindow : Window
     private bool busy;
     private bool adminUnlocked;
     private bool linksConfigured;
-    private readonly DispatcherTimer statusTimer = new() { Interval = System.TimeSpan.FromSeconds(5) };
+    private readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly LauncherTray tray;
     /// <summary>
     /// Set when exit is requested during a task, or after the launcher file has been replaced.
@@ -81,12 +82,12 @@ public partial class MainWindow : Window
         LauncherUpdate.Visibility = distribution == null ? Visibility.Collapsed : Visibility.Visible;
         // Settings and logs live under LocalApplicationData in DalviDex, or DalviDexTest for test
         // builds, unless a directory is passed in.
-        settingsRoot = settingsDirectory ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DalviDex" + (test ? "Test" : ""));
+        settingsRoot = settingsDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalviDex" + (test ? "Test" : ""));
         Directory.CreateDirectory(settingsRoot); Directory.CreateDirectory(Path.Combine(settingsRoot, "logs"));
         settingsPath = Path.Combine(settingsRoot, "settings.json");
         // With no settings file, the game folder defaults to IxsaTraGame (IxsaTraGameTest in
         // test builds) under LocalApplicationData, and the source is empty.
-        var settings = File.Exists(settingsPath) ? Json.Read<Settings>(File.ReadAllBytes(settingsPath)) : new Settings(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), test ? "IxsaTraGameTest" : "IxsaTraGame"), "");
+        var settings = File.Exists(settingsPath) ? Json.Read<Settings>(File.ReadAllBytes(settingsPath)) : new Settings(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), test ? "IxsaTraGameTest" : "IxsaTraGame"), "");
         Folder.Text = settings.Folder; Source.Text = settings.Source; linksConfigured = settings.LinksConfigured;
         // Non-test builds always use the distribution catalog URL, overriding any saved source,
         // and hide the field.
@@ -106,11 +107,11 @@ public partial class MainWindow : Window
             // Listen is started without awaiting it and runs until lifetime is cancelled. Recover
             // runs on the thread pool before the first catalog fetch. With an empty source, only
             // the local versions are shown.
-            Listen(channel); await Run(async ct => { await System.Threading.Tasks.Task.Run(Installer().Recover, ct); if (Source.Text.Length > 0) await Refresh(ct); else ShowVersions(); }); };
+            _ = Listen(channel); await Run(async ct => { await Task.Run(Installer().Recover, ct); if (Source.Text.Length > 0) await Refresh(ct); else ShowVersions(); }); };
         // SessionEnding sets the same tray.Exiting flag that ExitLauncher sets before Close.
-        tray = new(this, ExitLauncher); System.Windows.Application.Current.SessionEnding += SessionEnding;
+        tray = new(this, ExitLauncher); Application.Current.SessionEnding += SessionEnding;
         // Cancelling lifetime ends Listen before downloads is disposed.
-        Closed += (_, _) => { System.Windows.Application.Current.SessionEnding -= SessionEnding; tray.Dispose(); statusTimer.Stop(); lifetime.Cancel(); downloads.Dispose(); lifetime.Dispose(); };
+        Closed += (_, _) => { Application.Current.SessionEnding -= SessionEnding; tray.Dispose(); statusTimer.Stop(); lifetime.Cancel(); downloads.Dispose(); lifetime.Dispose(); };
     }
     /// <summary>
     /// Creates a new Installation on each call from the current folder text, so a folder change
@@ -122,7 +123,7 @@ public partial class MainWindow : Window
     /// parsed as a server link. When idle, the link starts a refresh. Otherwise it overwrites any
     /// earlier pending link and Run handles it when the current task ends.
     /// </summary>
-    private async System.Threading.Tasks.Task Listen(InstanceChannel channel)
+    private async Task Listen(InstanceChannel channel)
     { try { await channel.Listen(link => Dispatcher.Invoke(() => { tray.Restore(); if (link == "activate") return; pendingServer = Links.Parse(link); if (!busy) _ = Run(Refresh);
             else Status.Text = "Запрос подключения принят. Подключение начнётся после текущей операции."; }), lifetime.Token); }
         catch (OperationCanceledException) { } catch (Exception e) { Log(e); } }
@@ -131,7 +132,7 @@ public partial class MainWindow : Window
     /// meanwhile gets its own Refresh. Cancellation and errors end up in Status, and errors also
     /// show Retry. The finally block restores the controls and performs a deferred exit.
     /// </summary>
-    private async System.Threading.Tasks.Task Run(Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> action)
+    private async Task Run(Func<CancellationToken, Task> action)
     { if (busy) return; busy = true; Primary.IsEnabled = false; CheckUpdates.IsEnabled = false; Cancel.IsEnabled = true; Cancel.Visibility = Visibility.Visible; Retry.Visibility = Visibility.Collapsed; Servers.IsEnabled = false; Source.IsEnabled = false; AdminButton.IsEnabled = false; operation = new(); try { await action(operation.Token); while (pendingServer != null) { operation.Token.ThrowIfCancellationRequested(); await Refresh(operation.Token); } }
         catch (OperationCanceledException) { Status.Text = "Операция отменена. Проверенные части загрузки сохранены для повтора."; } catch (Exception e) { Status.Text = "Ошибка: " + e.Message; Log(e); Retry.Visibility = Visibility.Visible; }
         finally { busy = false; operation.Dispose(); operation = null; Primary.IsEnabled = true; CheckUpdates.IsEnabled = true; Cancel.IsEnabled = false; Cancel.Visibility = Visibility.Collapsed; Servers.IsEnabled = true; Source.IsEnabled = true; AdminButton.IsEnabled = true; Progress.IsIndeterminate = false; if (exitWhenIdle) ExitLauncher(); } }
@@ -146,14 +147,14 @@ public partial class MainWindow : Window
         if (busy) { exitWhenIdle = true; pendingServer = null; operation?.Cancel(); Status.Text = "Завершение операции перед выходом…"; return; }
         tray.Exiting = true; Close();
     }
-    private void SessionEnding(object? sender, System.Windows.SessionEndingCancelEventArgs e) => tray.Exiting = true;
+    private void SessionEnding(object? sender, SessionEndingCancelEventArgs e) => tray.Exiting = true;
     /// <summary>
     /// Writes only the UTC timestamp and exception type name to a daily file, then deletes logs
     /// last written more than 14 days ago. IO and access errors are swallowed.
     /// </summary>
     private void Log(Exception e)
-    { try { var path = Path.Combine(settingsRoot, "logs", $"{System.DateTime.UtcNow:yyyy-MM-dd}.log"); File.AppendAllText(path, $"{System.DateTime.UtcNow:O} {e.GetType().Name}\n");
-        foreach (var file in Directory.GetFiles(Path.Combine(settingsRoot, "logs"), "*.log")) if (File.GetLastWriteTimeUtc(file) < System.DateTime.UtcNow.AddDays(-14)) File.Delete(file); }
+    { try { var path = Path.Combine(settingsRoot, "logs", $"{DateTime.UtcNow:yyyy-MM-dd}.log"); File.AppendAllText(path, $"{DateTime.UtcNow:O} {e.GetType().Name}\n");
+        foreach (var file in Directory.GetFiles(Path.Combine(settingsRoot, "logs"), "*.log")) if (File.GetLastWriteTimeUtc(file) < DateTime.UtcNow.AddDays(-14)) File.Delete(file); }
       catch (IOException) { } catch (UnauthorizedAccessException) { } }
     /// <summary>
     /// The source is saved trimmed, matching how it is used for fetching.
@@ -190,7 +191,7 @@ public partial class MainWindow : Window
     { var installed = Installer().Current(); var installedAvailable = available == null ? installed : Installer().Installed(available.ReleaseId);
       Versions.Text = "Установленная: " + (installedAvailable?.Version ?? "—") + "   /   Доступная: " + (available?.Version ?? "—");
       Primary.Content = available == null ? (installed == null ? "Проверить обновления" : "Играть") : (installedAvailable == null ? (installed != null ? "Обновить" : "Установить") : "Играть"); }
-    private async System.Threading.Tasks.Task Refresh(System.Threading.CancellationToken ct) => await RefreshCatalog(ct);
+    private async Task Refresh(CancellationToken ct) => await RefreshCatalog(ct);
     /// <summary>
     /// Clears the previous catalog state first, so a failure leaves nothing stale to launch. The
     /// first list entry is a plain string for the main menu. A linked server must be in the
@@ -198,7 +199,7 @@ public partial class MainWindow : Window
     /// Setting the selection while busy does not trigger ServerChanged, which is why SelectRelease
     /// is called directly. Returns whether a link was handled.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> RefreshCatalog(System.Threading.CancellationToken ct, string? selectedServerId = null)
+    private async Task<bool> RefreshCatalog(CancellationToken ct, string? selectedServerId = null)
     {
         available = null; signed = null; catalog = null; Primary.Content = "Проверить обновления"; Status.Text = "Получение подписанного каталога…"; Progress.IsIndeterminate = true; Save();
 
@@ -211,15 +212,15 @@ public partial class MainWindow : Window
         foreach (var server in catalog.Servers) Servers.Items.Add(server);
         var joinFromLink = pendingServer != null;
         if (pendingServer != null) { var requestedId = pendingServer; pendingServer = null;
-            Server target = catalog.Servers.FirstOrDefault(s => s.Id == requestedId) ?? throw new System.IO.InvalidDataException("Сервер из ссылки отсутствует в доверенном каталоге");
+            Server target = catalog.Servers.FirstOrDefault(s => s.Id == requestedId) ?? throw new InvalidDataException("Сервер из ссылки отсутствует в доверенном каталоге");
             Servers.SelectedItem = target; }
-        else if (selectedServerId != null) Servers.SelectedItem = catalog.Servers.FirstOrDefault(s => s.Id == selectedServerId) ?? throw new System.IO.InvalidDataException("Выбранный сервер отсутствует в доверенном каталоге");
+        else if (selectedServerId != null) Servers.SelectedItem = catalog.Servers.FirstOrDefault(s => s.Id == selectedServerId) ?? throw new InvalidDataException("Выбранный сервер отсутствует в доверенном каталоге");
         else Servers.SelectedIndex = 0;
         await SelectRelease(ct);
         // Launches for the link only if no newer link arrived while the release was being fetched.
         if (joinFromLink && pendingServer == null) await LaunchAvailable(ct, joinFromLink: true);
         return joinFromLink; }
-    private async System.Threading.Tasks.Task SelectRelease(System.Threading.CancellationToken ct)
+    private async Task SelectRelease(CancellationToken ct)
     {
         // The main menu string entry gives a null server, so the catalog's Latest release is used.
         available = null; signed = null; if (catalog == null) return; const string p = "windows-x64";
@@ -229,7 +230,7 @@ public partial class MainWindow : Window
         var verified = trust.Verify<Release>(signed); trust.Validate(verified, p);
         // The signed document must name the requested id, be on the stable channel, and fit the
         // selected server.
-        if (verified.ReleaseId != id || verified.Channel != "stable" || (server != null && !Installation.Compatible(verified, server))) throw new System.IO.InvalidDataException("Сборка не совместима с выбранным сервером / каналом");
+        if (verified.ReleaseId != id || verified.Channel != "stable" || (server != null && !Installation.Compatible(verified, server))) throw new InvalidDataException("Сборка не совместима с выбранным сервером / каналом");
         available = verified;
         Notes.Text = verified.Notes; UpdateServerInfo(); Status.Text = "Каталог и подпись проверены. Нажмите основную кнопку для продолжения."; Progress.IsIndeterminate = false; ShowVersions();
     }
@@ -240,7 +241,7 @@ public partial class MainWindow : Window
     /// another link is waiting, Run's loop takes over. Then the game launches if the release is
     /// installed, or the user is told an update exists.
     /// </summary>
-    private async System.Threading.Tasks.Task PrimaryAction(System.Threading.CancellationToken ct)
+    private async Task PrimaryAction(CancellationToken ct)
     {
         var install = Installer();
         if (available != null && install.Installed(available.ReleaseId) == null) { await LaunchAvailable(ct); return; }
@@ -254,22 +255,22 @@ public partial class MainWindow : Window
     /// if nothing is installed. An install that fails verification is (re)installed. A normal click
     /// stops after installing so the user presses Play, while a link join goes on to launch.
     /// </summary>
-    private async System.Threading.Tasks.Task LaunchAvailable(System.Threading.CancellationToken ct, bool joinFromLink = false)
+    private async Task LaunchAvailable(CancellationToken ct, bool joinFromLink = false)
     {
         var install = Installer();
         if (available == null)
         {
             var installed = install.Current();
             if (installed == null) { await Refresh(ct); return; }
-            if (System.Windows.MessageBox.Show("Запустить установленную игру без подключения к серверу?", "Одиночная игра", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+            if (MessageBox.Show("Запустить установленную игру без подключения к серверу?", "Одиночная игра", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
             { await install.Launch(installed, null, ct, false, false); Status.Text = "Игра запущена."; }
             return;
         }
         var verified = available;
         // Only a server connection is refused on an expired catalog. Launching to the main menu is
         // still allowed.
-        if (Servers.SelectedItem is Server && catalog?.ExpiresAt is { } catalogExpiry && catalogExpiry < System.DateTimeOffset.UtcNow)
-            throw new System.IO.IOException("Каталог серверов устарел. Проверьте обновления перед подключением.");
+        if (Servers.SelectedItem is Server && catalog?.ExpiresAt is { } catalogExpiry && catalogExpiry < DateTimeOffset.UtcNow)
+            throw new IOException("Каталог серверов устарел. Проверьте обновления перед подключением.");
         if (!await install.Verify(verified, ct))
         {
             // Example: 52,428,800 of 104,857,600 bytes gives 50%, shown as 50.0 / 100.0 MiB. A
@@ -277,27 +278,27 @@ public partial class MainWindow : Window
             Status.Text = "Подготовка установки…"; Progress.Value = 0; var reporter = new System.Progress<TransferProgress>(p => { Progress.IsIndeterminate = false; Progress.Value = p.Total == 0 ? 0 : 100d * p.Downloaded / p.Total; Transfer.Text = $"{p.Phase} · {p.Downloaded / 1_048_576.0:F1} / {p.Total / 1_048_576.0:F1} MiB · {p.BytesPerSecond / 1_048_576.0:F1} MiB/с"; });
             // The reporter was created on the UI thread, so progress updates come back there while
             // Install runs on the thread pool.
-            await System.Threading.Tasks.Task.Run(() => install.Install(signed!, reporter, ct), ct); ShowVersions();
+            await Task.Run(() => install.Install(signed!, reporter, ct), ct); ShowVersions();
             Status.Text = "Установка проверена и готова. Нажмите «Играть»."; if (!joinFromLink) return;
         }
         // A newer link arrived during the install, so this launch is dropped and Run's loop
         // handles that link.
         if (joinFromLink && pendingServer != null) return;
-        if (joinFromLink && (catalog == null || catalog.ExpiresAt < System.DateTimeOffset.UtcNow))
-            throw new System.IO.IOException("Каталог серверов устарел. Повторите подключение с сайта.");
+        if (joinFromLink && (catalog == null || catalog.ExpiresAt < DateTimeOffset.UtcNow))
+            throw new IOException("Каталог серверов устарел. Повторите подключение с сайта.");
         await install.Launch(verified, Servers.SelectedItem as Server, ct, smoke: false, joinFromLink: joinFromLink);
         Status.Text = joinFromLink ? "Игра запущена. Подключение к серверу с сайта…" : "Игра запущена. Настройки, язык и подключение к серверу доступны в главном меню.";
     }
     private async void RefreshClick(object sender, RoutedEventArgs e) => await Run(Refresh);
     private async void VerifyClick(object sender, RoutedEventArgs e)
-    { await Run(async ct => { var install = Installer(); var release = available ?? install.Current() ?? throw new System.IO.IOException("Игра ещё не установлена"); Progress.IsIndeterminate = true; Status.Text = await install.Verify(release, ct) ? "Все файлы проверены по SHA-256." : "Есть повреждённые или отсутствующие файлы. Нажмите основную кнопку для восстановления."; }); }
+    { await Run(async ct => { var install = Installer(); var release = available ?? install.Current() ?? throw new IOException("Игра ещё не установлена"); Progress.IsIndeterminate = true; Status.Text = await install.Verify(release, ct) ? "Все файлы проверены по SHA-256." : "Есть повреждённые или отсутствующие файлы. Нажмите основную кнопку для восстановления."; }); }
     private void CancelClick(object sender, RoutedEventArgs e) => operation?.Cancel();
     /// <summary>
     /// The new folder is saved before Recover runs on it. The loaded catalog is kept, and
     /// ShowVersions re-reads the new folder's state.
     /// </summary>
     private void BrowseClick(object sender, RoutedEventArgs e)
-    { if (busy) return; var dialog = new OpenFolderDialog { Title = "Пустая папка для IxsaTra" }; if (dialog.ShowDialog() == true) { Folder.Text = dialog.FolderName; Save(); _ = Run(async ct => { await System.Threading.Tasks.Task.Run(Installer().Recover, ct); ShowVersions(); }); } }
+    { if (busy) return; var dialog = new OpenFolderDialog { Title = "Пустая папка для IxsaTra" }; if (dialog.ShowDialog() == true) { Folder.Text = dialog.FolderName; Save(); _ = Run(async ct => { await Task.Run(Installer().Recover, ct); ShowVersions(); }); } }
     /// <summary>
     /// Only admins re-pick the release on a selection change. Busy is true during programmatic
     /// changes in RefreshCatalog, so those are ignored here.
@@ -314,13 +315,13 @@ public partial class MainWindow : Window
         if (!adminUnlocked || distribution == null) return;
         // The URL goes through trust.Url before it is handed to the shell.
         trust.Url(distribution.LauncherDownloadUrl);
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(distribution.LauncherDownloadUrl) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(distribution.LauncherDownloadUrl) { UseShellExecute = true });
     }
     /// <summary>
     /// Failures other than cancellation are logged and ignored, leaving the panel as it was so the
     /// catalog fetch still runs. Cancellation still propagates.
     /// </summary>
-    private async System.Threading.Tasks.Task CheckLauncherUpdate(System.Threading.CancellationToken ct)
+    private async Task CheckLauncherUpdate(CancellationToken ct)
     {
         if (distribution == null) return;
         try { launcherRelease = await launcherUpdates.Check(LauncherUpdates.ManifestUrl(distribution), launcherVersion, ct); }
@@ -337,22 +338,22 @@ public partial class MainWindow : Window
     private async void LauncherUpdateApplyClick(object sender, RoutedEventArgs e)
     { await Run(async ct =>
       {
-          var release = launcherRelease; var executable = System.Environment.ProcessPath;
+          var release = launcherRelease; var executable = Environment.ProcessPath;
           if (release == null || executable == null) return;
           Status.Text = "Загрузка нового лаунчера…"; Progress.Value = 0;
           var reporter = new System.Progress<TransferProgress>(p => { Progress.IsIndeterminate = false; Progress.Value = p.Total == 0 ? 0 : 100d * p.Downloaded / p.Total; Transfer.Text = $"{p.Phase} · {p.Downloaded / 1_048_576.0:F1} / {p.Total / 1_048_576.0:F1} MiB · {p.BytesPerSecond / 1_048_576.0:F1} MiB/с"; });
-          var replacement = await System.Threading.Tasks.Task.Run(() => launcherUpdates.Download(release, executable, reporter, ct), ct);
+          var replacement = await Task.Run(() => launcherUpdates.Download(release, executable, reporter, ct), ct);
           ct.ThrowIfCancellationRequested();
           try { LauncherUpdates.Replace(executable, replacement); }
-          catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new System.IO.IOException("Нет прав на замену файла лаунчера. Переместите лаунчер в папку пользователя или скачайте новую версию вручную.", ex); }
-          System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false, ArgumentList = { "--after-update=" + System.Environment.ProcessId } });
+          catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new IOException("Нет прав на замену файла лаунчера. Переместите лаунчер в папку пользователя или скачайте новую версию вручную.", ex); }
+          Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, ArgumentList = { "--after-update=" + Environment.ProcessId } });
           Status.Text = "Лаунчер обновлён, перезапуск…"; exitWhenIdle = true;
       }); }
     /// <summary>
     /// Opens the folder through explorer.exe with the full path as its argument, without shell
     /// execute.
     /// </summary>
-    private static void OpenFolder(string path) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe") { UseShellExecute = false, ArgumentList = { System.IO.Path.GetFullPath(path) } });
+    private static void OpenFolder(string path) => Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = false, ArgumentList = { Path.GetFullPath(path) } });
     private void UpdateServerInfo()
     {
         // The main menu string entry casts to null and gets the main menu text.

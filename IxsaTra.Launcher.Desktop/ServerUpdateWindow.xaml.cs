@@ -6,6 +6,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace IxsaTra.Launcher.Desktop;
@@ -24,7 +25,7 @@ public partial class ServerUpdateWindow : Window
     }
     private async void UpdateClick(object sender, RoutedEventArgs e) => await Execute(c => c.Update);
     private async void RollbackClick(object sender, RoutedEventArgs e) => await Execute(c => c.Rollback);
-    private async System.Threading.Tasks.Task Execute(Func<Commands, string> pick)
+    private async Task Execute(Func<Commands, string> pick)
     {
         if (IsRunning) return;
         IsRunning = true; Update.IsEnabled = false; Rollback.IsEnabled = false; Output.Clear();
