@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         // Non-test builds always use the distribution catalog URL, overriding any saved source,
         // and hide the field.
         if (!test) { Source.Text = distribution!.CatalogUrl; Source.IsReadOnly = true; SourceSettings.Visibility = Visibility.Collapsed;
-            Notes.Text = $"Подключение к официальному источнику обновлений IxsaTra…"; Status.Text = "Выберите папку установки игры."; }
+            Notes.Text = "Подключение к официальному источнику обновлений IxsaTra…"; Status.Text = "Выберите папку установки игры."; }
         BuildInfo.Text = test ? "LOCAL TEST BUILD · доверяет только отдельному тестовому ключу · loopback HTTP разрешён" : $"Лаунчер {LauncherUpdates.Normalize(launcherVersion)} · Вход не требуется для установки и одиночной игры";
         // The parsed link is only stored here. The first Run after Loaded either consumes it in
         // RefreshCatalog or drains it in its loop.
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
     /// earlier pending link and Run handles it when the current task ends.
     /// </summary>
     private async Task Listen(InstanceChannel channel)
-    { try { await channel.Listen(link => Dispatcher.Invoke(() => { tray.Restore(); if (link == "activate") return; pendingServer = Links.Parse(link); if (!busy) _ = Run(Refresh);
+    { try { await channel.Listen(link => Dispatcher.Invoke(() => { tray.Restore(); if (link == InstanceChannel.ActivateMessage) return; pendingServer = Links.Parse(link); if (!busy) _ = Run(Refresh);
             else Status.Text = "Запрос подключения принят. Подключение начнётся после текущей операции."; }), lifetime.Token); }
         catch (OperationCanceledException) { } catch (Exception e) { Log(e); } }
     /// <summary>
@@ -223,11 +223,11 @@ public partial class MainWindow : Window
     private async Task SelectRelease(CancellationToken ct)
     {
         // The main menu string entry gives a null server, so the catalog's Latest release is used.
-        available = null; signed = null; if (catalog == null) return; const string p = "windows-x64";
+        available = null; signed = null; if (catalog == null) return;
         var server = Servers.SelectedItem as Server;
         var id = server?.ReleaseId ?? catalog.Latest;
         signed = await downloads.Document(catalog.Releases[id], ct);
-        var verified = trust.Verify<Release>(signed); trust.Validate(verified, p);
+        var verified = trust.Verify<Release>(signed); trust.Validate(verified, "windows-x64");
         // The signed document must name the requested id, be on the stable channel, and fit the
         // selected server.
         if (verified.ReleaseId != id || verified.Channel != "stable" || (server != null && !Installation.Compatible(verified, server))) throw new InvalidDataException("Сборка не совместима с выбранным сервером / каналом");
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
           ct.ThrowIfCancellationRequested();
           try { LauncherUpdates.Replace(executable, replacement); }
           catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new IOException("Нет прав на замену файла лаунчера. Переместите лаунчер в папку пользователя или скачайте новую версию вручную.", ex); }
-          Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, ArgumentList = { "--after-update=" + Environment.ProcessId } });
+          Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, ArgumentList = { LauncherUpdates.AfterUpdateArgument + Environment.ProcessId } });
           Status.Text = "Лаунчер обновлён, перезапуск…"; exitWhenIdle = true;
       }); }
     /// <summary>
