@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Data;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
@@ -99,7 +98,7 @@ public partial class MainWindow : Window
         if (link != null) pendingServer = Links.Parse(link);
         // Refreshes the server list display and info every 5 seconds, but not while a task runs or
         // the drop-down is open.
-        statusTimer.Tick += (_, _) => { if (!busy && !Servers.IsDropDownOpen) { ((CollectionView)Servers.Items).Refresh(); UpdateServerInfo(); } };
+        statusTimer.Tick += (_, _) => { if (!busy && !Servers.IsDropDownOpen) { Servers.Items.Refresh(); UpdateServerInfo(); } };
         statusTimer.Start();
         Loaded += async (_, _) => {
             // Registration errors are only logged, so startup continues.
